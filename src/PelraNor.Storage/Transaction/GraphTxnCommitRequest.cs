@@ -1,0 +1,7 @@
+namespace PelraNor.Storage;
+
+using PelraNor.Topology;
+
+public sealed record GraphTxnCommitRequest(
+    GraphNodeId CoordinatorNodeId,
+    ulong CoordinatorTxnId);
