@@ -14,13 +14,6 @@ using Robotico.Result;
 
 namespace PelraNor.Storage;
 
-/// <summary>Append-only sidecar frame kinds (<c>prepare</c> before commit/abort).</summary>
-public enum GraphPreparedTxnEntryKind : ushort
-{
-    Prepare = 1,
-    Forget = 2
-}
-
 /// <summary>Binary framing for <c>.mishprep</c> sidecar.</summary>
 internal static class GraphPreparedTxnFrameMarshaller
 {
