@@ -14,19 +14,11 @@ public readonly struct Result
 
     public static Result Success() => new(null);
 
-    public static Result Error(IError error)
-    {
-        ArgumentNullException.ThrowIfNull(error);
-        return new Result(error);
-    }
+    public static Result Error(IError error) => new(error);
 
     public static Result<T> Success<T>(T value) => new(value, null);
 
-    public static Result<T> Error<T>(IError error)
-    {
-        ArgumentNullException.ThrowIfNull(error);
-        return new Result<T>(default, error);
-    }
+    public static Result<T> Error<T>(IError error) => new(default, error);
 
     public bool IsError([NotNullWhen(true)] out IError? error)
     {
