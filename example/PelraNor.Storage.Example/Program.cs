@@ -64,23 +64,25 @@ return 0;
 void Print(string step)
 {
     Console.WriteLine($"== {step}");
-    foreach (var decision in coordinator.CaptureActiveDecisions())
+    var decisions = coordinator.CaptureActiveDecisions();
+    var branches = participant.CaptureActiveBranches();
+    foreach (var decision in decisions)
     {
         Console.WriteLine($"   decision txn {decision.CoordinatorTxnId}: phase {decision.Phase}, " +
             $"remote leaders [{string.Join(", ", decision.RemoteLeaders.Select(leader => leader.Value))}], " +
             $"{decision.LocalFrames.Length} local frames");
     }
 
-    foreach (var branch in participant.CaptureActiveBranches())
+    foreach (var branch in branches)
     {
         Console.WriteLine($"   branch {branch.CoordinatorNodeId.Value}/{branch.CoordinatorTxnId}: " +
             $"partition {branch.PartitionId.Value}, frames [{string.Join(", ", branch.Frames.Select(frame => frame.Kind))}]");
     }
 
     Console.WriteLine($"   {coordinator.Path}: {files.GetFileLengthBytes(coordinator.Path)} bytes, " +
-        $"{coordinator.CaptureActiveDecisions().Length} decisions");
+        $"{decisions.Length} decisions");
     Console.WriteLine($"   {participant.Path}: {files.GetFileLengthBytes(participant.Path)} bytes, " +
-        $"{participant.CaptureActiveBranches().Length} branches");
+        $"{branches.Length} branches");
 }
 
 static int Fail(string step, IError error)
