@@ -3,12 +3,12 @@ using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.IO;
+using System.IO.Hashing;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using PelraNor.Topology;
 using PelraNor.Wal;
-using LorrovexWire.Hashing;
 using LorrovexWire.IO;
 using Robotico.Result;
 
@@ -76,7 +76,7 @@ internal static class GraphPreparedTxnFrameMarshaller
         BinaryPrimitives.WriteUInt64LittleEndian(destination[4..], index);
         BinaryPrimitives.WriteUInt16LittleEndian(destination[12..], (ushort)kind);
         BinaryPrimitives.WriteUInt16LittleEndian(destination[14..], 0);
-        var crc = LorrovexIeeeCrc32.Compute(payload);
+        var crc = Crc32.HashToUInt32(payload);
         BinaryPrimitives.WriteUInt32LittleEndian(destination[16..], crc);
         BinaryPrimitives.WriteUInt32LittleEndian(destination[20..], (uint)payload.Length);
         payload.CopyTo(destination[24..]);
@@ -120,7 +120,7 @@ internal static class GraphPreparedTxnFrameMarshaller
         }
 
         var payload = source.Slice(hdr, (int)payloadLen);
-        if (LorrovexIeeeCrc32.Compute(payload) != expectedCrc)
+        if (Crc32.HashToUInt32(payload) != expectedCrc)
         {
             return Result.Error<(ulong, GraphPreparedTxnEntryKind, byte[])>(GraphErrors.TxnPrep(
                 "Prepared-txn frame CRC mismatch."));

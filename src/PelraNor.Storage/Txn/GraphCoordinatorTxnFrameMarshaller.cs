@@ -1,5 +1,5 @@
 using System.Buffers.Binary;
-using LorrovexWire.Hashing;
+using System.IO.Hashing;
 using Robotico.Result;
 
 namespace PelraNor.Storage;
@@ -36,7 +36,7 @@ internal static class GraphCoordinatorTxnFrameMarshaller
         BinaryPrimitives.WriteUInt64LittleEndian(destination.Slice(4, 8), index);
         BinaryPrimitives.WriteUInt16LittleEndian(destination.Slice(12, 2), (ushort)kind);
         BinaryPrimitives.WriteUInt16LittleEndian(destination.Slice(14, 2), 0);
-        var crc = LorrovexIeeeCrc32.Compute(payload);
+        var crc = Crc32.HashToUInt32(payload);
         BinaryPrimitives.WriteUInt32LittleEndian(destination.Slice(16, 4), crc);
         BinaryPrimitives.WriteUInt32LittleEndian(destination.Slice(20, 4), (uint)payload.Length);
         payload.CopyTo(destination[24..]);
@@ -60,7 +60,7 @@ internal static class GraphCoordinatorTxnFrameMarshaller
         if (source.Length < total)
             return Result.Error<(ulong, GraphCoordinatorTxnEntryKind, byte[])>(GraphErrors.TxnCdec("Coordinator-decision frame payload truncated."));
         var payload = source.Slice(24, (int)payloadLen);
-        if (LorrovexIeeeCrc32.Compute(payload) != crc)
+        if (Crc32.HashToUInt32(payload) != crc)
             return Result.Error<(ulong, GraphCoordinatorTxnEntryKind, byte[])>(GraphErrors.TxnCdec("Coordinator-decision frame CRC mismatch."));
         if (kind is not (1 or 2 or 3))
             return Result.Error<(ulong, GraphCoordinatorTxnEntryKind, byte[])>(GraphErrors.TxnCdec($"Unknown coordinator-decision kind {kind}."));
