@@ -17,10 +17,10 @@ namespace PelraNor.Storage;
 /// <summary>Binary framing for <c>.mishprep</c> sidecar.</summary>
 internal static class GraphPreparedTxnFrameMarshaller
 {
-    internal const int FileHeaderBytes = 16;
-    internal const uint FormatRevision = 1;
+    internal const int FileHeaderBytes = GraphPreparedTxnFormatConstants.FileHeaderByteLength;
+    internal const uint FormatRevision = GraphPreparedTxnFormatConstants.CurrentFormatRevision;
     internal const uint FrameMarker = 0x50455250; // "PREP"
-    internal const int FrameFixedOverheadBytes = 24;
+    internal const int FrameFixedOverheadBytes = GraphPreparedTxnFormatConstants.FrameHeaderByteLength;
 
     internal static void WriteFileHeader(Span<byte> destination)
     {
@@ -66,8 +66,7 @@ internal static class GraphPreparedTxnFrameMarshaller
         GraphPreparedTxnEntryKind kind,
         ReadOnlySpan<byte> payload)
     {
-        const int total = FrameFixedOverheadBytes;
-        if (destination.Length < total + payload.Length)
+        if (destination.Length < FrameFixedOverheadBytes + payload.Length)
         {
             throw new ArgumentException("Destination too small for prepared-txn frame.", nameof(destination));
         }
@@ -79,9 +78,9 @@ internal static class GraphPreparedTxnFrameMarshaller
         var crc = Crc32.HashToUInt32(payload);
         BinaryPrimitives.WriteUInt32LittleEndian(destination[16..], crc);
         BinaryPrimitives.WriteUInt32LittleEndian(destination[20..], (uint)payload.Length);
-        payload.CopyTo(destination[24..]);
+        payload.CopyTo(destination[FrameFixedOverheadBytes..]);
 
-        return total + payload.Length;
+        return FrameFixedOverheadBytes + payload.Length;
     }
 
     internal static Result<(ulong Index, GraphPreparedTxnEntryKind Kind, byte[] Payload)> TryReadFrame(
@@ -89,8 +88,7 @@ internal static class GraphPreparedTxnFrameMarshaller
         out int consumed)
     {
         consumed = 0;
-        const int hdr = FrameFixedOverheadBytes;
-        if (source.Length < hdr)
+        if (source.Length < FrameFixedOverheadBytes)
         {
             return Result.Error<(ulong, GraphPreparedTxnEntryKind, byte[])>(GraphErrors.TxnPrep(
                 "Prepared-txn frame truncated."));
@@ -112,14 +110,14 @@ internal static class GraphPreparedTxnFrameMarshaller
                 "Prepared-txn payload too large."));
         }
 
-        var total = hdr + (int)payloadLen;
+        var total = FrameFixedOverheadBytes + (int)payloadLen;
         if (source.Length < total)
         {
             return Result.Error<(ulong, GraphPreparedTxnEntryKind, byte[])>(GraphErrors.TxnPrep(
                 "Prepared-txn frame payload truncated."));
         }
 
-        var payload = source.Slice(hdr, (int)payloadLen);
+        var payload = source.Slice(FrameFixedOverheadBytes, (int)payloadLen);
         if (Crc32.HashToUInt32(payload) != expectedCrc)
         {
             return Result.Error<(ulong, GraphPreparedTxnEntryKind, byte[])>(GraphErrors.TxnPrep(

@@ -42,7 +42,7 @@ public sealed class GraphCoordinatorTxnStore
         {
             if (!files.FileExists(path) || files.GetFileLengthBytes(path) == 0)
             {
-                var header = new byte[16];
+                var header = new byte[GraphCoordinatorTxnFormatConstants.FileHeaderByteLength];
                 GraphCoordinatorTxnFrameMarshaller.WriteFileHeader(header);
                 files.WriteAllBytesAtomic(path, header);
                 return Result.Success(new GraphCoordinatorTxnStore(files, path, 1,
@@ -53,7 +53,7 @@ public sealed class GraphCoordinatorTxnStore
             if (GraphCoordinatorTxnFrameMarshaller.TryValidateFileHeader(bytes).IsError(out var headerError))
                 return Result.Error<GraphCoordinatorTxnStore>(headerError);
 
-            var offset = 16;
+            var offset = GraphCoordinatorTxnFormatConstants.FileHeaderByteLength;
             ulong expected = 1;
             var active = new Dictionary<ulong, GraphCoordinatorTxnDecision>();
             while (offset < bytes.Length)
@@ -148,7 +148,7 @@ public sealed class GraphCoordinatorTxnStore
     {
         try
         {
-            var frame = new byte[24 + payload.Length];
+            var frame = new byte[GraphCoordinatorTxnFormatConstants.FrameHeaderByteLength + payload.Length];
             var index = _nextIndex;
             GraphCoordinatorTxnFrameMarshaller.WriteFrame(frame, index, kind, payload);
             _files.AppendAllBytes(_path, frame);
