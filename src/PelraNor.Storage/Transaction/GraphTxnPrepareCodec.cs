@@ -1,6 +1,7 @@
 namespace PelraNor.Storage;
 
 using System.Buffers.Binary;
+using System.Collections.Immutable;
 using System.Text;
 using Robotico.Result;
 using Robotico.Result.Errors;
@@ -13,7 +14,7 @@ internal static class GraphTxnPrepareCodec
     {
         ArgumentNullException.ThrowIfNull(request);
         var frames = request.Frames.IsDefault
-            ? System.Collections.Immutable.ImmutableArray<(GraphWalPayloadKind Kind, byte[] Payload)>.Empty
+            ? ImmutableArray<(GraphWalPayloadKind Kind, byte[] Payload)>.Empty
             : request.Frames;
         var nodeBytes = Encoding.UTF8.GetBytes(request.CoordinatorNodeId.Value);
         long byteLength = 4 + 2 + nodeBytes.Length + 8 + 4;
@@ -64,7 +65,7 @@ internal static class GraphTxnPrepareCodec
         }
 
         var capacity = (int)Math.Min(frameCount, (uint)(payload.Length - offset) / (2 + 4));
-        var builder = System.Collections.Immutable.ImmutableArray.CreateBuilder<(GraphWalPayloadKind Kind, byte[] Payload)>(capacity);
+        var builder = ImmutableArray.CreateBuilder<(GraphWalPayloadKind Kind, byte[] Payload)>(capacity);
         for (uint i = 0; i < frameCount; i++)
         {
             if (payload.Length - offset < 2 + 4)

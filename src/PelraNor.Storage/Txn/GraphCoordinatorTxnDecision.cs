@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using PelraNor.Topology;
 using PelraNor.Wal;
 
@@ -6,19 +7,19 @@ namespace PelraNor.Storage;
 public sealed class GraphCoordinatorTxnDecision
 {
     public GraphCoordinatorTxnDecision(
-            ulong                                                coordinatorTxnId,
-            System.Collections.Immutable.ImmutableArray<GraphNodeId>                remoteLeaders,
-            System.Collections.Immutable.ImmutableArray<(GraphWalPayloadKind Kind, byte[] Payload)>                localFrames,
-            GraphCoordinatorTxnEntryKind  phase)
+        ulong coordinatorTxnId,
+        ImmutableArray<GraphNodeId> remoteLeaders,
+        ImmutableArray<(GraphWalPayloadKind Kind, byte[] Payload)> localFrames,
+        GraphCoordinatorTxnEntryKind phase)
     {
         CoordinatorTxnId = coordinatorTxnId;
-        RemoteLeaders    = remoteLeaders.IsDefault ? System.Collections.Immutable.ImmutableArray<GraphNodeId>.Empty : remoteLeaders;
-        LocalFrames      = localFrames.IsDefault ? System.Collections.Immutable.ImmutableArray<(GraphWalPayloadKind, byte[])>.Empty : localFrames;
+        RemoteLeaders    = remoteLeaders.IsDefault ? ImmutableArray<GraphNodeId>.Empty : remoteLeaders;
+        LocalFrames      = localFrames.IsDefault ? ImmutableArray<(GraphWalPayloadKind, byte[])>.Empty : localFrames;
         Phase            = phase;
     }
 
-    public ulong                                                CoordinatorTxnId { get; }
-    public System.Collections.Immutable.ImmutableArray<GraphNodeId>                RemoteLeaders    { get; }
-    public System.Collections.Immutable.ImmutableArray<(GraphWalPayloadKind Kind, byte[] Payload)>                LocalFrames      { get; }
-    public GraphCoordinatorTxnEntryKind  Phase            { get; }
+    public ulong CoordinatorTxnId { get; }
+    public ImmutableArray<GraphNodeId> RemoteLeaders { get; }
+    public ImmutableArray<(GraphWalPayloadKind Kind, byte[] Payload)> LocalFrames { get; }
+    public GraphCoordinatorTxnEntryKind Phase { get; }
 }

@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Collections.Immutable;
 using System.Text;
 using PelraNor.Topology;
 using PelraNor.Wal;
@@ -9,9 +10,9 @@ namespace PelraNor.Storage;
 internal static class GraphCoordinatorTxnDecisionCodec
 {
     public static byte[] Encode(
-            ulong                                                coordinatorTxnId,
-        System.Collections.Generic.IReadOnlyList<GraphNodeId> remoteLeaders,
-        System.Collections.Generic.IReadOnlyList<(GraphWalPayloadKind Kind, byte[] Payload)> localFrames)
+        ulong coordinatorTxnId,
+        IReadOnlyList<GraphNodeId> remoteLeaders,
+        IReadOnlyList<(GraphWalPayloadKind Kind, byte[] Payload)> localFrames)
     {
         ArgumentNullException.ThrowIfNull(remoteLeaders);
         ArgumentNullException.ThrowIfNull(localFrames);
@@ -38,60 +39,54 @@ internal static class GraphCoordinatorTxnDecisionCodec
         return ms.ToArray();
     }
 
-    public static Result<(ulong CoordinatorTxnId, System.Collections.Immutable.ImmutableArray<GraphNodeId>
-        RemoteLeaders, System.Collections.Immutable.ImmutableArray<(GraphWalPayloadKind Kind, byte[] Payload)> LocalFrames)> TryDecode(
+    public static Result<(ulong CoordinatorTxnId, ImmutableArray<GraphNodeId> RemoteLeaders,
+        ImmutableArray<(GraphWalPayloadKind Kind, byte[] Payload)> LocalFrames)> TryDecode(
         ReadOnlySpan<byte> source)
     {
         var o = 0;
         if (source.Length < 14) // u64 + u16 + u32
-            return Result.Error<(ulong, System.Collections.Immutable.ImmutableArray<GraphNodeId>, System.Collections.Immutable.ImmutableArray<(GraphWalPayloadKind, byte[])>)>(
+            return Result.Error<(ulong, ImmutableArray<GraphNodeId>, ImmutableArray<(GraphWalPayloadKind, byte[])>)>(
                 GraphErrors.TxnCdec("Coordinator-decision payload truncated."));
 
         var txnId = BinaryPrimitives.ReadUInt64LittleEndian(source);
         o += 8;
         var remoteCount = BinaryPrimitives.ReadUInt16LittleEndian(source[o..]);
         o += 2;
-        var leaders = System.Collections.Immutable.ImmutableArray.CreateBuilder<GraphNodeId>(remoteCount);
+        var leaders = ImmutableArray.CreateBuilder<GraphNodeId>(remoteCount);
         for (var i = 0; i < remoteCount; i++)
         {
             var textBytes = TryReadUtf8(source, o);
             if (!textBytes.IsSuccess(out var tb, out var tbError))
-                return Result.Error<(ulong, System.Collections.Immutable.ImmutableArray<GraphNodeId>, System.Collections.Immutable.ImmutableArray<(GraphWalPayloadKind,
-                    byte[])>)>(tbError);
+                return Result.Error<(ulong, ImmutableArray<GraphNodeId>, ImmutableArray<(GraphWalPayloadKind, byte[])>)>(tbError);
             leaders.Add(new GraphNodeId(tb.Text));
             o += tb.ByteLength;
         }
 
         if (o + 4 > source.Length)
-            return Result.Error<(ulong, System.Collections.Immutable.ImmutableArray<GraphNodeId>, System.Collections.Immutable.ImmutableArray<(GraphWalPayloadKind,
-                byte[])>)>(GraphErrors.TxnCdec("Coordinator-decision frame count truncated."));
+            return Result.Error<(ulong, ImmutableArray<GraphNodeId>, ImmutableArray<(GraphWalPayloadKind, byte[])>)>(GraphErrors.TxnCdec("Coordinator-decision frame count truncated."));
         var frameCount = BinaryPrimitives.ReadUInt32LittleEndian(source[o..]);
         o += 4;
         if (frameCount > 268435455u)
-            return Result.Error<(ulong, System.Collections.Immutable.ImmutableArray<GraphNodeId>, System.Collections.Immutable.ImmutableArray<(GraphWalPayloadKind,
-                byte[])>)>(GraphErrors.TxnCdec("Coordinator-decision frame count invalid."));
-        var frames = System.Collections.Immutable.ImmutableArray.CreateBuilder<(GraphWalPayloadKind Kind, byte[] Payload)>((int)frameCount);
+            return Result.Error<(ulong, ImmutableArray<GraphNodeId>, ImmutableArray<(GraphWalPayloadKind, byte[])>)>(GraphErrors.TxnCdec("Coordinator-decision frame count invalid."));
+        var frames = ImmutableArray.CreateBuilder<(GraphWalPayloadKind Kind, byte[] Payload)>((int)frameCount);
         for (var i = 0; i < frameCount; i++)
         {
             if (o + 6 > source.Length)
-                return Result.Error<(ulong, System.Collections.Immutable.ImmutableArray<GraphNodeId>, System.Collections.Immutable.ImmutableArray<(GraphWalPayloadKind,
-                    byte[])>)>(GraphErrors.TxnCdec("Coordinator-decision frame header truncated."));
+                return Result.Error<(ulong, ImmutableArray<GraphNodeId>, ImmutableArray<(GraphWalPayloadKind, byte[])>)>(GraphErrors.TxnCdec("Coordinator-decision frame header truncated."));
             var kind = (GraphWalPayloadKind)BinaryPrimitives.ReadUInt16LittleEndian(source[o..]);
             o += 2;
             var len = BinaryPrimitives.ReadUInt32LittleEndian(source[o..]);
             o += 4;
             if (len > 536870911u || o + (int)len > source.Length)
-                return Result.Error<(ulong, System.Collections.Immutable.ImmutableArray<GraphNodeId>, System.Collections.Immutable.ImmutableArray<(GraphWalPayloadKind,
-                    byte[])>)>(GraphErrors.TxnCdec("Coordinator-decision frame payload truncated."));
+                return Result.Error<(ulong, ImmutableArray<GraphNodeId>, ImmutableArray<(GraphWalPayloadKind, byte[])>)>(GraphErrors.TxnCdec("Coordinator-decision frame payload truncated."));
             var payload = source.Slice(o, (int)len).ToArray();
             o += (int)len;
             frames.Add((kind, payload));
         }
 
         return o != source.Length
-            ? Result.Error<(ulong, System.Collections.Immutable.ImmutableArray<GraphNodeId>, System.Collections.Immutable.ImmutableArray<(GraphWalPayloadKind,
-                byte[])>)>(GraphErrors.TxnCdec("Coordinator-decision payload has trailing bytes."))
-            : Result.Success<(ulong, System.Collections.Immutable.ImmutableArray<GraphNodeId>, System.Collections.Immutable.ImmutableArray<(GraphWalPayloadKind, byte[])>)>((txnId,
+            ? Result.Error<(ulong, ImmutableArray<GraphNodeId>, ImmutableArray<(GraphWalPayloadKind, byte[])>)>(GraphErrors.TxnCdec("Coordinator-decision payload has trailing bytes."))
+            : Result.Success<(ulong, ImmutableArray<GraphNodeId>, ImmutableArray<(GraphWalPayloadKind, byte[])>)>((txnId,
                 leaders.ToImmutable(), frames.ToImmutable()));
     }
 
@@ -106,7 +101,7 @@ internal static class GraphCoordinatorTxnDecisionCodec
     {
         return source.Length != 8
             ? Result.Error<ulong>(GraphErrors.TxnCdec("Coordinator-decision txn id payload must be 8 bytes."))
-            : Result.Success(System.Buffers.Binary.BinaryPrimitives.ReadUInt64LittleEndian(source));
+            : Result.Success(BinaryPrimitives.ReadUInt64LittleEndian(source));
     }
 
     private static void WriteUtf8(MemoryStream stream, Span<byte> scratch, string value)

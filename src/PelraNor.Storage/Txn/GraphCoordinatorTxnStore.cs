@@ -89,9 +89,9 @@ public sealed class GraphCoordinatorTxnStore
     }
 
     public Result TryPersistCommitDecided(
-            ulong                                                coordinatorTxnId,
-        System.Collections.Generic.IReadOnlyList<GraphNodeId> remoteLeaders,
-        System.Collections.Generic.IReadOnlyList<(GraphWalPayloadKind Kind, byte[] Payload)> localFrames)
+        ulong coordinatorTxnId,
+        IReadOnlyList<GraphNodeId> remoteLeaders,
+        IReadOnlyList<(GraphWalPayloadKind Kind, byte[] Payload)> localFrames)
     {
         var payload = GraphCoordinatorTxnDecisionCodec.Encode(coordinatorTxnId, remoteLeaders, localFrames);
         lock (_gate)
