@@ -8,11 +8,11 @@ namespace PelraNor.Storage;
 
 public sealed class GraphCoordinatorTxnStore
 {
-    private readonly IFileAccessPort   _files;
-    private readonly string                _path;
-    private readonly Lock                  _gate = new();
+    private readonly IFileAccessPort _files;
+    private readonly string _path;
+    private readonly Lock _gate = new();
     private readonly Dictionary<ulong, GraphCoordinatorTxnDecision> _active = [];
-    private ulong                          _nextIndex;
+    private ulong _nextIndex;
 
     private GraphCoordinatorTxnStore(IFileAccessPort files, string path, ulong nextIndex, Dictionary<ulong,
         GraphCoordinatorTxnDecision> active)
@@ -102,8 +102,8 @@ public sealed class GraphCoordinatorTxnStore
             if (append.IsError(out var appendError))
                 return Result.Error(appendError);
             _active[coordinatorTxnId] = new GraphCoordinatorTxnDecision(
-                    coordinatorTxnId,
-                    [.. remoteLeaders],
+                coordinatorTxnId,
+                [.. remoteLeaders],
                 [.. localFrames],
                 GraphCoordinatorTxnEntryKind.CommitDecided);
             return Result.Success();
@@ -123,7 +123,7 @@ public sealed class GraphCoordinatorTxnStore
             if (append.IsError(out var appendError))
                 return Result.Error(appendError);
             _active[coordinatorTxnId] = new GraphCoordinatorTxnDecision(
-                    existing.CoordinatorTxnId,
+                existing.CoordinatorTxnId,
                 existing.RemoteLeaders,
                 existing.LocalFrames,
                 GraphCoordinatorTxnEntryKind.RemotesDone);
@@ -163,8 +163,8 @@ public sealed class GraphCoordinatorTxnStore
 
     private static Result ApplyFrame(
         Dictionary<ulong, GraphCoordinatorTxnDecision> active,
-            GraphCoordinatorTxnEntryKind                 kind,
-            byte[]                                       payload)
+        GraphCoordinatorTxnEntryKind kind,
+        byte[] payload)
     {
         if (kind == GraphCoordinatorTxnEntryKind.CommitDecided)
         {
@@ -172,7 +172,7 @@ public sealed class GraphCoordinatorTxnStore
             if (!decoded.IsSuccess(out var decision, out var decodeError))
                 return Result.Error(decodeError);
             active[decision.CoordinatorTxnId] = new GraphCoordinatorTxnDecision(
-                    decision.CoordinatorTxnId,
+                decision.CoordinatorTxnId,
                 decision.RemoteLeaders,
                 decision.LocalFrames,
                 GraphCoordinatorTxnEntryKind.CommitDecided);
@@ -191,7 +191,7 @@ public sealed class GraphCoordinatorTxnStore
         if (!active.TryGetValue(txnId, out var existing) || existing is null)
             return Result.Error(GraphErrors.TxnCdec($"RemotesDone for unknown coordinator txn {txnId}."));
         active[txnId] = new GraphCoordinatorTxnDecision(
-                existing.CoordinatorTxnId,
+            existing.CoordinatorTxnId,
             existing.RemoteLeaders,
             existing.LocalFrames,
             GraphCoordinatorTxnEntryKind.RemotesDone);
